@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using BepInEx.Logging;
 using UnityEngine;
-using Terminal = global::Terminal;
 using WorldStageDirector.Bosses;
 using WorldStageDirector.Core;
 using WorldStageDirector.Networking;

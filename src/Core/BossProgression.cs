@@ -28,6 +28,7 @@ namespace WorldStageDirector.Core
         Moder = 1 << 3,
         Yagluth = 1 << 4,
         Queen = 1 << 5,
-        Fader = 1 << 6
+        Fader = 1 << 6,
+        All = Eikthyr | Elder | Bonemass | Moder | Yagluth | Queen | Fader
     }
 }
