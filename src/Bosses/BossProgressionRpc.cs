@@ -12,14 +12,14 @@ namespace WorldStageDirector.Bosses
     // and an actual positioned boss; clients receive non-authoritative effects.
     internal static class BossProgressionRpc
     {
-        internal const string BossDamageRpc = "melnoto.worldstagedirector.BossDamage";
-        internal const string BossDeathRpc = "melnoto.worldstagedirector.BossDeath";
-        internal const string PlayerNoticeRpc = "melnoto.worldstagedirector.BossPlayerNotice";
-        internal const string SacrificeRequestRpc = "melnoto.worldstagedirector.BossSacrificeRequest";
-        internal const string SacrificeResultRpc = "melnoto.worldstagedirector.BossSacrificeResult";
-        internal const string SacrificeEventRpc = "melnoto.worldstagedirector.BossSacrificeEvent";
+        internal const string BossDamageRpc = "jg224.worldstagedirector.BossDamage";
+        internal const string BossDeathRpc = "jg224.worldstagedirector.BossDeath";
+        internal const string PlayerNoticeRpc = "jg224.worldstagedirector.BossPlayerNotice";
+        internal const string SacrificeRequestRpc = "jg224.worldstagedirector.BossSacrificeRequest";
+        internal const string SacrificeResultRpc = "jg224.worldstagedirector.BossSacrificeResult";
+        internal const string SacrificeEventRpc = "jg224.worldstagedirector.BossSacrificeEvent";
         private static ZRoutedRpc _registeredInstance;
-        internal const string ReconcileOfferingRpc = "melnoto.worldstagedirector.BossOfferingReconcile";
+        internal const string ReconcileOfferingRpc = "jg224.worldstagedirector.BossOfferingReconcile";
 
         internal static void SubmitDamageObservation(ZDOID bossId, ProgressionTier tier,
             ZDOID attackerId)

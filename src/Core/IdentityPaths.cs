@@ -6,8 +6,8 @@ namespace WorldStageDirector.Core
     /// </summary>
     public static class IdentityPaths
     {
-        public const string CurrentPluginGuid = "melnoto.worldstagedirector";
-        public const string LegacyPluginGuid = "melnoto.progressguard";
+        public const string CurrentPluginGuid = "jg224.worldstagedirector";
+        public const string LegacyPluginGuid = "jg224.progressguard";
 
         /// <summary>
         /// Migrates only when the current file is absent and the legacy file exists.
@@ -26,7 +26,7 @@ namespace WorldStageDirector.Core
         public static string RegistryFileName(string pluginGuid, long worldUid)
         {
             // Invariant culture keeps the id free of locale formatting. For example, world 42
-            // gives "melnoto.worldstagedirector.world-42.json".
+            // gives "jg224.worldstagedirector.world-42.json".
             return pluginGuid + ".world-" +
                 worldUid.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".json";
         }

@@ -3,9 +3,9 @@ namespace WorldStageDirector.Networking
     internal static class LegacyProgressionImport
     {
         internal const string ImportRpcName =
-            "melnoto.worldstagedirector.ImportLegacyProgression";
+            "jg224.worldstagedirector.ImportLegacyProgression";
         internal const string ImportAckRpcName =
-            "melnoto.worldstagedirector.ImportLegacyProgressionAck";
+            "jg224.worldstagedirector.ImportLegacyProgressionAck";
 
         private const int ImportAttempts = 10;
         private const float InitialReplicationDelaySeconds = 2.0f;
@@ -189,6 +189,8 @@ namespace WorldStageDirector.Networking
         {
             var network = ZNet.instance;
             if (network == null) return;
+            if (network.IsServer() && Config.ModConfig.Enabled.Value && Config.ModConfig.AutoEnablePlayerEvents.Value)
+                ZoneSystem.instance?.SetGlobalKey("playerevents");
 
             if (network.IsServer() &&
                 Progression.ProgressionRegistry.EnsureLoadedForWorld(network.GetWorldUID()))
@@ -306,7 +308,7 @@ namespace WorldStageDirector.Networking
         internal const int ProtocolVersion = 9;
         private const int MaximumRecords = 10000;
         internal const string SyncRpcName =
-            "melnoto.worldstagedirector.SyncState";
+            "jg224.worldstagedirector.SyncState";
         private static ZRoutedRpc _registeredInstance;
         private static System.Action<long> _newPeerHandler;
 

@@ -192,12 +192,12 @@ namespace WorldStageDirector.Progression
 
         internal static string GetPath(long worldUid)
         {
-            return Path.Combine(Paths.ConfigPath, IdentityPaths.RegistryFileName("melnoto.worldstagedirector", worldUid));
+            return Path.Combine(Paths.ConfigPath, IdentityPaths.RegistryFileName(IdentityPaths.CurrentPluginGuid, worldUid));
         }
 
         internal static string GetLegacyPath(long worldUid)
         {
-            return Path.Combine(Paths.ConfigPath, IdentityPaths.RegistryFileName("melnoto.progressguard", worldUid));
+            return Path.Combine(Paths.ConfigPath, IdentityPaths.RegistryFileName(IdentityPaths.LegacyPluginGuid, worldUid));
         }
         /// <summary>
         /// Side output of Load, read by ProgressionRegistry.LoadForWorld right after the load call.
