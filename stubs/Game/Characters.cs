@@ -66,10 +66,23 @@ public class Character : MonoBehaviour
     public float m_health = 100f;
     public int m_level = 1;
     public string m_defeatSetGlobalKey = string.Empty;
-    public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
+    public List<StatusEffect> m_statusEffects;
     protected ZNetView m_nview;
+    private bool m_dead;
 
-    protected virtual void Awake() => m_nview = GetComponent<ZNetView>();
+    protected virtual void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_statusEffects = new List<StatusEffect>();
+    }
+
+    /// <summary>The owner notices a character without health and lets it die.</summary>
+    private void Update()
+    {
+        if (m_dead || m_health > 0f || m_nview == null || !m_nview.IsOwner()) return;
+        m_dead = true;
+        OnDeath();
+    }
 
     public bool IsBoss() => m_boss;
     public bool IsTamed() => m_tamed;
@@ -95,7 +108,6 @@ public class Character : MonoBehaviour
     {
         if (hit.m_damage.m_damage <= 0f) return;
         m_health -= hit.m_damage.m_damage;
-        if (m_health <= 0f) OnDeath();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -118,7 +130,13 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    protected readonly Inventory m_inventory = new Inventory();
+    protected Inventory m_inventory;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        m_inventory = new Inventory();
+    }
 
     public Inventory GetInventory() => m_inventory;
     public bool IsTeleportable() => m_inventory.IsTeleportable();

@@ -97,9 +97,12 @@ public sealed class ZDOMan
     public ZDO GetZDO(ZDOID id) => id != ZDOID.None && m_objects.TryGetValue(id, out ZDO zdo) ? zdo : null;
 
     /// <summary>A new object owned by this peer, as a view that spawns one creates it.</summary>
-    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash) => CreateNewZDO(new ZDOID(ZNet.GetUID(), ++m_nextId), position, prefabHash);
+
+    /// <summary>An object with a known id, as one replicated from another peer arrives.</summary>
+    public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefabHash)
     {
-        ZDO zdo = new ZDO(new ZDOID(ZNet.GetUID(), ++m_nextId), prefabHash, position, ZNet.GetUID());
+        ZDO zdo = new ZDO(uid, prefabHash, position, ZNet.GetUID());
         m_objects.Add(zdo.m_uid, zdo);
         return zdo;
     }

@@ -30,7 +30,7 @@ namespace GameHost
 
         public void UnloadPlugin()
         {
-            Object.Destroy(_loader);
+            Object.DestroyImmediate(_loader);
             Plugin = null;
         }
 
@@ -103,7 +103,7 @@ namespace GameHost
         /// <summary>Leaves the world: the game object goes first, as when the game scene unloads.</summary>
         public void CloseWorld()
         {
-            foreach (GameObject gameObject in _world) Object.Destroy(gameObject);
+            foreach (GameObject gameObject in _world) Object.DestroyImmediate(gameObject);
             _world.Clear();
             LocalPlayer = null;
             WorldGenerator.instance = null;

@@ -35,6 +35,7 @@ namespace UnityEngine
         public override string ToString() => name;
 
         public static void Destroy(Object target) => StandInEngine.Destroy(target);
+        public static void DestroyImmediate(Object target) => StandInEngine.DestroyNow(target);
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object =>
             StandInEngine.Find<T>(inactive == FindObjectsInactive.Include);
@@ -236,6 +237,7 @@ namespace UnityEngine
     {
         private static readonly List<GameObject> Objects = new List<GameObject>();
         private static readonly List<Coroutine> Coroutines = new List<Coroutine>();
+        private static readonly List<Object> Pending = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
 
         internal static void Register(GameObject gameObject) => Objects.Add(gameObject);
@@ -259,12 +261,14 @@ namespace UnityEngine
                 if (routine.m_resumeAt <= Time.time) Advance(routine);
             foreach (MonoBehaviour behaviour in Find<MonoBehaviour>(false))
                 if (!behaviour.m_destroyed && behaviour.enabled) Call(behaviour, "Update");
+            DestroyPending();
         }
 
         /// <summary>Destroys every object, as leaving the scene does.</summary>
         public static void Clear()
         {
-            foreach (GameObject gameObject in Objects.ToArray()) Destroy(gameObject);
+            DestroyPending();
+            foreach (GameObject gameObject in Objects.ToArray()) DestroyNow(gameObject);
             Objects.Clear();
             Coroutines.Clear();
         }
@@ -281,13 +285,29 @@ namespace UnityEngine
             if (component is MonoBehaviour) Call(component, "Awake");
         }
 
+        /// <summary>Destroyed objects go at the end of the frame, as in the engine.</summary>
         internal static void Destroy(Object target)
+        {
+            if (!ReferenceEquals(target, null) && !Pending.Contains(target)) Pending.Add(target);
+        }
+
+        private static void DestroyPending()
+        {
+            while (Pending.Count > 0)
+            {
+                Object target = Pending[0];
+                Pending.RemoveAt(0);
+                DestroyNow(target);
+            }
+        }
+
+        internal static void DestroyNow(Object target)
         {
             if (ReferenceEquals(target, null) || target.m_destroyed) return;
             if (target is GameObject gameObject)
             {
-                foreach (Transform child in gameObject.transform.m_children.ToArray()) Destroy(child.gameObject);
-                foreach (Component component in gameObject.m_components.ToArray()) Destroy(component);
+                foreach (Transform child in gameObject.transform.m_children.ToArray()) DestroyNow(child.gameObject);
+                foreach (Component component in gameObject.m_components.ToArray()) DestroyNow(component);
                 gameObject.m_destroyed = true;
                 gameObject.transform.SetParent(null);
                 Objects.Remove(gameObject);

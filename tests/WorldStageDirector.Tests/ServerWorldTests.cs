@@ -149,6 +149,7 @@ public class ServerWorldTests : PluginTest
         Assert.Contains("Audit ID", recovered);
         Assert.Single(Object.FindObjectsByType<ItemDrop>(FindObjectsInactive.Exclude, FindObjectsSortMode.None));
         Object.Destroy(Object.FindObjectsByType<ItemDrop>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)[0].gameObject);
+        Host.Step();
         Assert.Contains("last 24 hours", Host.Run("wsd recover-trophy 70 Elder lost again").Single());
         Assert.StartsWith("wsd recover-trophy <playerID>", Host.Run("wsd recover-trophy 70 Elder").Single());
         Host.CloseWorld();

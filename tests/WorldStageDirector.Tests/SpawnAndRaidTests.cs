@@ -123,6 +123,7 @@ public class SpawnAndRaidTests : PluginTest
         Host.Step();
         Assert.True(roamer);
         Deliver(ServerUid, "SyncState", snapshot);
+        Host.Step();
         Assert.False(roamer);
     }
 
@@ -141,12 +142,15 @@ public class SpawnAndRaidTests : PluginTest
         prefab.AddComponent<ZNetView>();
         prefab.AddComponent<SpawnArea>();
         ZNetScene.instance.m_prefabs.Add(prefab);
-        Assert.False(Object.Instantiate(prefab, Meadows, Quaternion.identity));
+        GameObject spawned = Object.Instantiate(prefab, Meadows, Quaternion.identity);
+        Host.Step();
+        Assert.False(spawned);
         ModConfig.BlockTormentSpawnersOutsideAshlands.Value = false;
         GameObject loaded = Object.Instantiate(prefab, Meadows, Quaternion.identity);
         GameObject inAshlands = Object.Instantiate(prefab, Ashlands, Quaternion.identity);
         Assert.True(loaded);
         ModConfig.BlockTormentSpawnersOutsideAshlands.Value = true;
+        Host.Step();
         Assert.False(loaded);
         Assert.True(inAshlands);
     }
