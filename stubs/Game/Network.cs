@@ -142,7 +142,6 @@ public sealed class ZRoutedRpc
     public void Register<T>(string name, Action<long, T> function) where T : class =>
         m_functions[name] = (sender, package) => function(sender, package as T);
 
-    public bool IsRegistered(string name) => m_functions.ContainsKey(name);
     public IEnumerable<string> RegisteredNames => m_functions.Keys;
 
     /// <summary>Without a target a message goes to the server.</summary>

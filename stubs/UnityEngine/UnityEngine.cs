@@ -66,7 +66,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeSelf && !m_destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -166,10 +165,9 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random s_random = new System.Random();
+        private static readonly System.Random s_random = new System.Random();
         public static float value => (float)s_random.NextDouble();
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_random.Next(minInclusive, maxExclusive);
-        public static void InitState(int seed) => s_random = new System.Random(seed);
     }
 
     public static class Mathf

@@ -30,10 +30,7 @@ public class AltarAndTrophyTests : PluginTest
     [Fact]
     public void Altar_shows_the_trophy_and_glows_for_credit_silently_and_with_effects_while_a_sacrifice_plays()
     {
-        StartHost(world: 3);
-        ConnectPeer(7L, 2L, "Client", Vector3.zero);
-        byte[] snapshot = Sent("SyncState").Last().Data;
-        Host.CloseWorld();
+        byte[] snapshot = ServerSnapshot(3L);
 
         StartClient();
         BossStone altar = SpawnAltar(ProgressionTier.Eikthyr, new Vector3(5, 0, 0));

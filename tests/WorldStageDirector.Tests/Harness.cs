@@ -75,6 +75,17 @@ public abstract class PluginTest : IDisposable
         ZNetScene.instance.m_prefabs.Add(prefab);
     }
 
+    /// <summary>The snapshot this world's server sends client 2's character; the world is closed again.</summary>
+    protected byte[] ServerSnapshot(long world, Action onServer = null)
+    {
+        StartHost(world: world);
+        onServer?.Invoke();
+        ConnectPeer(7L, 2L, "Client", Vector3.zero);
+        byte[] snapshot = Sent("SyncState").Last().Data;
+        Host.CloseWorld();
+        return snapshot;
+    }
+
     /// <summary>A connected peer whose character ZDO has replicated to this server.</summary>
     protected ZNetPeer ConnectPeer(long uid, long playerId, string name, Vector3 position, bool sendCharacter = true)
     {

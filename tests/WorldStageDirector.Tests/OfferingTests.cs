@@ -12,17 +12,12 @@ public class OfferingTests : PluginTest
 {
     private static readonly Vector3 AltarAt = new Vector3(5, 0, 0);
 
-    /// <summary>The server's snapshot for a client whose character holds an Eikthyr kill receipt.</summary>
-    private byte[] ServerSnapshotWithReceipt(long world, long player)
+    /// <summary>The server's snapshot for client 2, whose character holds an Eikthyr kill receipt.</summary>
+    private byte[] ServerSnapshotWithReceipt(long world) => ServerSnapshot(world, () =>
     {
-        StartHost(world: world);
-        ProgressionRegistry.RecordKill(player, "Client", ProgressionTier.Eikthyr);
+        ProgressionRegistry.RecordKill(2L, "Client", ProgressionTier.Eikthyr);
         ProgressionRegistry.Save();
-        ConnectPeer(7L, player, "Client", Vector3.zero);
-        byte[] snapshot = Sent("SyncState").Last().Data;
-        Host.CloseWorld();
-        return snapshot;
-    }
+    });
 
     /// <summary>A client with that snapshot offers its trophy at the altar; returns the request sent.</summary>
     private (byte[] request, ZDOID stone, Player player) ClientOffers(byte[] snapshot, long player)
@@ -90,7 +85,7 @@ public class OfferingTests : PluginTest
     [Fact]
     public void Client_offering_is_decided_by_the_server_and_a_retry_gets_the_stored_result()
     {
-        byte[] snapshot = ServerSnapshotWithReceipt(8L, 2L);
+        byte[] snapshot = ServerSnapshotWithReceipt(8L);
         var (request, stone, client) = ClientOffers(snapshot, 2L);
         Assert.Equal(0, CountItems(client, "TrophyEikthyr"));
         Assert.Equal(OfferingPhase.Removed, LocalOfferingRecovery.Current().Phase);
@@ -130,7 +125,7 @@ public class OfferingTests : PluginTest
     [Fact]
     public void An_unanswered_offering_is_reconciled_every_ten_seconds_and_a_failure_refunds_once()
     {
-        byte[] snapshot = ServerSnapshotWithReceipt(8L, 2L);
+        byte[] snapshot = ServerSnapshotWithReceipt(8L);
         var (request, _, client) = ClientOffers(snapshot, 2L);
         Host.StepSeconds(9.5f);
         Assert.Empty(Sent("BossOfferingReconcile"));

@@ -52,12 +52,11 @@ public class ServerWorldTests : PluginTest
     [Fact]
     public void Client_applies_a_snapshot_only_from_the_server_and_resets_on_a_bad_one()
     {
-        StartHost(world: 9, player: 1L);
-        Host.Run("wsd set 2 Yagluth Client");
-        ModConfig.SacrificeTrophyRange.Value = 33f;
-        ConnectPeer(7L, 2L, "Client", Vector3.zero);
-        byte[] snapshot = Sent("SyncState").Last().Data;
-        Host.CloseWorld();
+        byte[] snapshot = ServerSnapshot(9L, () =>
+        {
+            Host.Run("wsd set 2 Yagluth Client");
+            ModConfig.SacrificeTrophyRange.Value = 33f;
+        });
 
         StartClient(player: 2L);
         Deliver(555L, "SyncState", snapshot);

@@ -74,10 +74,7 @@ public class SpawnAndRaidTests : PluginTest
     [Fact]
     public void Client_gates_only_after_a_server_snapshot()
     {
-        StartHost(world: 4);
-        ConnectPeer(7L, 2L, "Client", Vector3.zero);
-        byte[] snapshot = Sent("SyncState").Last().Data;
-        Host.CloseWorld();
+        byte[] snapshot = ServerSnapshot(4L);
         StartClient();
         PrepareWorld();
         Assert.NotNull(Spawn("Goblin", "defeated_goblinking", Meadows));
@@ -113,10 +110,7 @@ public class SpawnAndRaidTests : PluginTest
     [Fact]
     public void The_sweep_after_a_snapshot_removes_creatures_loaded_before_it()
     {
-        StartHost(world: 4);
-        ConnectPeer(7L, 2L, "Client", Vector3.zero);
-        byte[] snapshot = Sent("SyncState").Last().Data;
-        Host.CloseWorld();
+        byte[] snapshot = ServerSnapshot(4L);
         StartClient();
         PrepareWorld();
         MonsterAI roamer = Load("Seeker", Meadows);
