@@ -26,7 +26,8 @@ namespace GameHost
                 }
             }
 
-            ManualLogSource.Listeners += (sender, line) => Console.WriteLine(line);
+            EventHandler<LogEventArgs> print = (sender, line) => Console.WriteLine(line);
+            ManualLogSource.Listeners += print;
             WorldHost host = new WorldHost();
             WorldHost.LoadCoreMod();
             host.LoadPlugin(config);
@@ -45,6 +46,7 @@ namespace GameHost
             }
             host.CloseWorld();
             host.UnloadPlugin();
+            ManualLogSource.Listeners -= print;
             return 0;
         }
     }
