@@ -1,5 +1,6 @@
 using BepInEx;
 using System;
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 using WorldStageDirector.Core;
@@ -15,7 +16,8 @@ internal static class LocalOfferingRecovery
     private static float _nextReconcile;
 
     internal static string PathFor(long world, long player) =>
-        Path.Combine(Paths.ConfigPath, IdentityPaths.CurrentPluginGuid + ".offering-" + world + "-" + player + ".json");
+        Path.Combine(Paths.ConfigPath, string.Format(CultureInfo.InvariantCulture, "{0}.offering-{1}-{2}.json",
+            IdentityPaths.CurrentPluginGuid, world, player));
 
     /// <summary>
     /// The journal for this world and local player, or null. An invalid journal throws and stays

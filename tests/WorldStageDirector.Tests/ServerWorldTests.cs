@@ -55,6 +55,7 @@ public class ServerWorldTests : PluginTest
         byte[] snapshot = ServerSnapshot(9L, () =>
         {
             Host.Run("wsd set 2 Yagluth Client");
+            ProgressionRegistry.RecordKill(2L, "Client", ProgressionTier.Queen);
             ModConfig.SacrificeTrophyRange.Value = 33f;
         });
 
@@ -66,6 +67,7 @@ public class ServerWorldTests : PluginTest
         Assert.Equal(9L, ClientProgressionState.WorldUid);
         Assert.Equal(ProgressionTier.Yagluth, ClientProgressionState.GetTier(2L));
         Assert.Equal(BossDefinitionRegistry.AllThrough(ProgressionTier.Yagluth), ClientProgressionState.GetBossCredits(2L));
+        Assert.Equal(BossCreditFlags.Queen, ClientProgressionState.GetKillReceipts(2L));
         Assert.Equal(ProgressionTier.None, ClientProgressionState.OnlineSafetyTier);
         Assert.Equal(33f, ClientProgressionState.GetSettings().SacrificeTrophyRange);
 
