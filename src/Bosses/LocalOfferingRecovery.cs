@@ -33,14 +33,15 @@ internal static class LocalOfferingRecovery
     {
         if (!TryGetIdentity(out long world, out long player))
             throw new InvalidOperationException("No world or local player to journal the offering for.");
-        if (Current() != null)
+        string path = PathFor(world, player);
+        if (PendingOffering.Read(path, world, player) != null)
             throw new InvalidOperationException("An earlier offering is still unresolved; see wsd_journal.");
         var pending = new PendingOffering
         {
             Id = Guid.NewGuid().ToString("N"), World = world, Player = player,
             Tier = tier, Trophy = trophy, Phase = OfferingPhase.Prepared
         };
-        pending.Write(PathFor(world, player));
+        pending.Write(path);
         return pending;
     }
 

@@ -70,7 +70,7 @@ internal static class TrophyRules
         int spawned = 0;
         while (spawned < amount)
         {
-            int stack = Mathf.Max(1, System.Math.Min(stackSize, amount - spawned));
+            int stack = System.Math.Min(stackSize, amount - spawned);
             SpawnReserved(prefab, stack, playerId, playerName, position);
             spawned += stack;
         }

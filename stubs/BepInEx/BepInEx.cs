@@ -114,14 +114,13 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        internal ConfigEntryBase(ConfigFile file, string section, string key, Type type, object defaultValue, ConfigDescription description)
-        { ConfigFile = file; Section = section; Key = key; SettingType = type; DefaultValue = defaultValue; Description = description; }
+        internal ConfigEntryBase(ConfigFile file, string section, string key, Type type, ConfigDescription description)
+        { ConfigFile = file; Section = section; Key = key; SettingType = type; Description = description; }
 
         public ConfigFile ConfigFile { get; }
         public string Section { get; }
         public string Key { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public ConfigDescription Description { get; }
         public abstract object BoxedValue { get; set; }
 
@@ -144,7 +143,7 @@ namespace BepInEx.Configuration
         private T _value;
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(file, section, key, typeof(T), defaultValue, description)
+            : base(file, section, key, typeof(T), description)
         {
             _value = Clamp(defaultValue);
         }

@@ -114,7 +114,6 @@ namespace UnityEngine
     {
         internal readonly List<Transform> m_children = new List<Transform>();
         public Vector3 position { get; set; }
-        public Quaternion rotation { get; set; } = Quaternion.identity;
         public Transform parent { get; private set; }
 
         public void SetParent(Transform newParent)
@@ -160,7 +159,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
     }
 
     public static class Random
@@ -247,7 +245,6 @@ namespace UnityEngine
         /// <summary>Advances time by one frame: Start for new behaviours, due coroutines, then Update.</summary>
         public static void Step(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             foreach (MonoBehaviour behaviour in Find<MonoBehaviour>(false))
             {
