@@ -113,14 +113,24 @@ namespace UnityEngine
     public class Transform : Component
     {
         internal readonly List<Transform> m_children = new List<Transform>();
-        public Vector3 position { get; set; }
+        internal Vector3 m_localPosition;
         public Transform parent { get; private set; }
 
+        /// <summary>The place in the world: the parent's place plus this transform's offset under it.</summary>
+        public Vector3 position
+        {
+            get => parent == null ? m_localPosition : parent.position + m_localPosition;
+            set => m_localPosition = parent == null ? value : value - parent.position;
+        }
+
+        /// <summary>Moves this transform under another, keeping its place in the world.</summary>
         public void SetParent(Transform newParent)
         {
+            Vector3 world = position;
             parent?.m_children.Remove(this);
             parent = newParent;
             newParent?.m_children.Add(this);
+            position = world;
         }
     }
 
@@ -357,10 +367,10 @@ namespace UnityEngine
         private static GameObject CloneHierarchy(GameObject source, Transform parent, Dictionary<object, object> map)
         {
             GameObject copy = new GameObject(source.name + "(Clone)", source.m_activeSelf);
-            copy.transform.position = source.transform.position;
             map[source] = copy;
             map[source.transform] = copy.transform;
             copy.transform.SetParent(parent);
+            copy.transform.m_localPosition = source.transform.m_localPosition;
             foreach (Component component in source.m_components)
             {
                 if (component is Transform) continue;

@@ -10,7 +10,8 @@ namespace WorldStageDirector.Tests;
 
 public class OfferingTests : PluginTest
 {
-    private static readonly Vector3 AltarAt = new Vector3(5, 0, 0);
+    private static readonly Vector3 AltarAt = new Vector3(300, 0, 0);
+    private static readonly Vector3 BesideAltar = new Vector3(301, 0, 0);
 
     /// <summary>The server's snapshot for client 2, whose character holds an Eikthyr kill receipt.</summary>
     private byte[] ServerSnapshotWithReceipt(long world) => ServerSnapshot(world, () =>
@@ -23,6 +24,7 @@ public class OfferingTests : PluginTest
     private (byte[] request, ZDOID stone, Player player) ClientOffers(byte[] snapshot, long player)
     {
         Player local = StartClient(player);
+        local.transform.position = BesideAltar;
         Deliver(ServerUid, "SyncState", snapshot);
         BossStone altar = SpawnAltar(ProgressionTier.Eikthyr, AltarAt);
         Host.Step();
@@ -34,6 +36,7 @@ public class OfferingTests : PluginTest
     public void Host_offering_of_the_matching_trophy_grants_credit_then_the_world_key()
     {
         Player player = StartHost(world: 2);
+        player.transform.position = BesideAltar;
         BossStone altar = SpawnAltar(ProgressionTier.Eikthyr, AltarAt);
         Host.Step();
         ConnectPeer(7L, 70L, "Peer", new Vector3(900, 0, 0));
@@ -58,6 +61,7 @@ public class OfferingTests : PluginTest
     public void Offering_is_refused_on_the_spot_and_the_trophy_stays()
     {
         Player player = StartHost();
+        player.transform.position = BesideAltar;
         BossStone altar = SpawnAltar(ProgressionTier.Eikthyr, AltarAt);
         Host.Step();
         ItemStand stand = altar.m_itemStand;
@@ -68,11 +72,13 @@ public class OfferingTests : PluginTest
         Assert.True(stand.UseItem(player, trophy));
         Assert.StartsWith("Damage this boss", player.m_shownMessages.Last());
         ProgressionRegistry.RecordKill(1L, "Host", ProgressionTier.Eikthyr);
-        player.transform.position = new Vector3(40, 0, 0);
+        player.transform.position = AltarAt + new Vector3(40, 0, 0);
         Assert.True(stand.UseItem(player, trophy));
         Assert.Equal(3, player.m_shownMessages.Count);
-        player.transform.position = Vector3.zero;
-        Host.Add(new GameObject("ward")).AddComponent<PrivateArea>().m_creator = 99L;
+        player.transform.position = BesideAltar;
+        GameObject ward = Host.Add(new GameObject("ward"));
+        ward.transform.position = AltarAt;
+        ward.AddComponent<PrivateArea>().m_creator = 99L;
         Assert.True(stand.UseItem(player, trophy));
         Assert.Equal(3, player.m_shownMessages.Count);
         Assert.Equal(1, CountItems(player, "TrophyEikthyr"));
@@ -94,8 +100,8 @@ public class OfferingTests : PluginTest
         StartHost(world: 8L);
         SpawnAltar(ProgressionTier.Eikthyr, new Vector3(500, 0, 0));
         ZDO altar = ZDOMan.instance.CreateNewZDO(stone, AltarAt, "BossStone_Eikthyr".GetStableHashCode());
-        ConnectPeer(7L, 2L, "Client", new Vector3(10, 0, 0));
-        ConnectPeer(9L, 3L, "Stranger", new Vector3(10, 0, 0));
+        ConnectPeer(7L, 2L, "Client", BesideAltar);
+        ConnectPeer(9L, 3L, "Stranger", BesideAltar);
         Rpc.m_sent.Clear();
         Deliver(7L, "BossSacrificeRequest", request);
         Assert.True(ProgressionRegistry.HasBossCredit(2L, ProgressionTier.Eikthyr));

@@ -147,6 +147,15 @@ public class SpawnAndRaidTests : PluginTest
         Host.Step();
         Assert.False(loaded);
         Assert.True(inAshlands);
+
+        GameObject nested = new GameObject("Spawner_CharredStone_Event", active: false);
+        nested.AddComponent<ZNetView>();
+        GameObject area = new GameObject("spawnarea");
+        area.transform.SetParent(nested.transform);
+        area.AddComponent<SpawnArea>();
+        GameObject nestedInAshlands = Object.Instantiate(nested, Ashlands, Quaternion.identity);
+        Host.Step();
+        Assert.True(nestedInAshlands);
     }
 
     private static RandomEvent Raid(string name, params string[] keys) =>
