@@ -114,8 +114,15 @@ namespace WorldStageDirector.Bosses
             {
                 // Sender 0 marks a death observed on the host. It skips the owner and position
                 // checks done in OnBossDeath.
-                ProcessBossDeath(0L, observation.BossId, observation.Tier,
-                    observation.DeathPosition);
+                try
+                {
+                    ProcessBossDeath(0L, observation.BossId, observation.Tier,
+                        observation.DeathPosition);
+                }
+                catch (Exception exception)
+                {
+                    Plugin.Log.LogWarning("Rejected local boss death: " + exception.Message);
+                }
                 return;
             }
             ZPackage package = new ZPackage();
@@ -206,8 +213,8 @@ namespace WorldStageDirector.Bosses
             if (znet == null || !znet.IsServer() || !BossProgressionRuntime.IsEnabled()
                 || !BossDefinitionRegistry.TryFromTier(tier, out BossDefinition definition)) return;
             EnsureRegistry(znet);
-            // Throwing here is caught and logged by OnBossDeath, so no receipts are recorded while
-            // the registry needs recovery.
+            // Throwing here is caught and logged by OnBossDeath or, on the host, by
+            // SubmitDeathObservation, so no receipts are recorded while the registry needs recovery.
             if (ProgressionPersistence.RecoveryRequired)
                 throw new InvalidOperationException("Progression registry requires recovery.");
 
