@@ -208,10 +208,10 @@ internal static class BossStoneHoverTextPatch
             : triggered
                 ? "\n\n<color=yellow>Kill recorded — offer your own trophy here to unlock personal progression</color>"
                 : "\n\n<color=orange>Damage this boss and stay within range when it dies</color>";
-        // The hint needs both a kill receipt and a matching trophy in the inventory.
+        // The hint needs a kill receipt, no credit and a matching trophy in the inventory.
         if (BossStonePatches.FindMatchingTrophy(
                 __instance,
-                Player.m_localPlayer.GetInventory()) != null && triggered)
+                Player.m_localPlayer.GetInventory()) != null && triggered && !unlocked)
         {
             __result += "\nUse your matching trophy on this hook to make your personal offering";
         }
