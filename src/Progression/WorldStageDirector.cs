@@ -32,12 +32,12 @@ namespace WorldStageDirector.Progression
                     // Overwrite is off and the legacy file is kept. If the copy fails, the legacy
                     // file is read, but Save still writes to the new filename.
                     File.Copy(legacy, path, overwrite: false);
-                    Plugin.Log.LogInfo((object)("Copied legacy progression registry from '" + legacy + "' to '" + path + "'."));
+                    Plugin.Log.LogInfo("Copied legacy progression registry from '" + legacy + "' to '" + path + "'.");
                 }
                 catch (Exception ex)
                 {
                     path = legacy;
-                    Plugin.Log.LogWarning((object)("Could not copy legacy progression registry to its new filename. Loading the preserved legacy file instead. " + ex.Message));
+                    Plugin.Log.LogWarning("Could not copy legacy progression registry to its new filename. Loading the preserved legacy file instead. " + ex.Message);
                 }
             }
             if (!File.Exists(path))
@@ -130,7 +130,7 @@ namespace WorldStageDirector.Progression
                 // ignored so the error below is still logged.
                 string preserved = path + ".corrupt-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
                 try { File.Copy(path, preserved, overwrite: false); } catch { }
-                Plugin.Log.LogError((object)($"Could not load progression registry '{path}'. Progression writes are blocked; restore a validated world backup and run wsd reload. Preserved copy: '{preserved}'. {exception}"));
+                Plugin.Log.LogError($"Could not load progression registry '{path}'. Progression writes are blocked; restore a validated world backup and run wsd reload. Preserved copy: '{preserved}'. {exception}");
                 return new List<PlayerProgressRecord>();
             }
         }
@@ -181,7 +181,7 @@ namespace WorldStageDirector.Progression
             }
             catch (Exception exception)
             {
-                Plugin.Log.LogError((object)$"Could not save progression registry '{path}': {exception}");
+                Plugin.Log.LogError($"Could not save progression registry '{path}': {exception}");
                 // Cleanup errors are ignored so that the save failure is what gets reported.
                 try { if (File.Exists(temporary)) { File.Delete(temporary); } } catch { }
                 // Callers get one wrapped exception. ProgressionRegistry.Save reacts to it by
