@@ -61,7 +61,7 @@ namespace WorldStageDirector
                 if (!SemanticVersion.TryParse(PluginVersion, out SemanticVersion moduleVersion))
                     throw new InvalidOperationException("WorldStageDirector has invalid release version metadata.");
                 _registrations.Add(Core.Modules.Register(new ModuleDescriptor(
-                    ModuleId, PluginGuid, PluginName, moduleVersion, 9,
+                    ModuleId, PluginGuid, PluginName, moduleVersion, ProgressionSync.ProtocolVersion,
                     ModuleSide.Both, ModuleRequirement.Required, 0UL,
                     1, 1)));
                 _registrations.Add(Core.Namespaces.Register(ModuleId, NamespaceKind.ConfigurationKeyPrefix, "jg224.worldstagedirector.", 1, Array.Empty<string>()));

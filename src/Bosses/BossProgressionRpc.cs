@@ -465,9 +465,10 @@ namespace WorldStageDirector.Bosses
                 PlayerGuidanceNotice notice = (PlayerGuidanceNotice)package.ReadInt();
                 ProgressionTier tier = (ProgressionTier)package.ReadInt();
                 string actorName = package.ReadString();
-                // Only notice values 1 to 3 are shown. Other values are dropped without logging.
-                if ((int)notice < 1
-                    || (int)notice > 3
+                // Only KillReceipt through CreditedLoot are shown. Other values are dropped without
+                // logging.
+                if (notice < PlayerGuidanceNotice.KillReceipt
+                    || notice > PlayerGuidanceNotice.CreditedLoot
                     || !BossDefinitionRegistry.TryFromTier(tier, out _)) return;
                 PlayerGuidance.ShowNotice(notice, tier, actorName);
             }

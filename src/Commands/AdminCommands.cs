@@ -232,10 +232,10 @@ namespace WorldStageDirector.Commands
         /// </summary>
         private static bool TryParseTier(string value, out ProgressionTier tier)
         {
-            if (Enum.TryParse(value, true, out tier) && (int)tier >= 0 && (int)tier <= 7)
+            if (Enum.TryParse(value, true, out tier) && tier >= ProgressionTier.None && tier <= ProgressionTier.Fader)
                 return true;
             int raw;
-            if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out raw) && raw >= 0 && raw <= 7)
+            if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out raw) && raw >= 0 && raw <= (int)ProgressionTier.Fader)
             {
                 tier = (ProgressionTier)raw;
                 return true;

@@ -18,7 +18,7 @@ namespace WorldStageDirector.Core
     public enum BossCreditFlags
     {
         /// <summary>
-        /// One bit per boss in tier order. The seven bits sum to 127, the mask OpenReceipts
+        /// One bit per boss in tier order. All, the seven bits together, is the mask OpenReceipts
         /// applies.
         /// </summary>
         None = 0,

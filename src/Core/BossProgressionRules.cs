@@ -49,7 +49,7 @@ namespace WorldStageDirector.Core
         /// </summary>
         public static BossCreditFlags OpenReceipts(BossCreditFlags killReceipts,
             BossCreditFlags bossCredits) =>
-            (BossCreditFlags)((int)killReceipts & ~(int)bossCredits & 127);
+            killReceipts & ~bossCredits & BossCreditFlags.All;
 
         /// <summary>
         /// Unknown tiers and undefined modes never get loot. An uncredited player gets it only

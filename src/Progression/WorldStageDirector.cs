@@ -100,7 +100,7 @@ namespace WorldStageDirector.Progression
                         // The tier is range-checked to 0..7 before the cast below, so no undefined
                         // ProgressionTier value is produced.
                         if (player == null || !PlayerIdentityRules.IsValid(player.PlayerId) || !ids.Add(player.PlayerId) ||
-                            player.Tier < 0 || player.Tier > 7 ||
+                            player.Tier < 0 || player.Tier > (int)ProgressionTier.Fader ||
                             (player.PlayerName?.Length ?? 0) > 256)
                         {
                             throw new SerializationException("Invalid or duplicate player record.");
@@ -402,7 +402,7 @@ namespace WorldStageDirector.Progression
 
         internal static bool Set(long playerId, string playerName, ProgressionTier tier)
         {
-            if (!PlayerIdentityRules.IsValid(playerId) || tier < ProgressionTier.None || (int)tier > 7)
+            if (!PlayerIdentityRules.IsValid(playerId) || tier < ProgressionTier.None || tier > ProgressionTier.Fader)
             {
                 return false;
             }
