@@ -250,7 +250,7 @@ namespace WorldStageDirector.Bosses
                 // it. They describe the player as they were before this kill.
                 witness.Credited = BossDefinitionRegistry.Contains(progress?.BossCredits ?? BossCreditFlags.None, tier);
                 witness.Trophy = NeedsPersonalDrops(witness.Id, tier);
-                bool creditsDeath = BossProgressionRules.CanReceivePersonalDeathLoot(
+                bool receivesDeathLoot = BossProgressionRules.CanReceivePersonalDeathLoot(
                     progress?.KillReceipts ?? BossCreditFlags.None,
                     progress?.BossCredits ?? BossCreditFlags.None,
                     tier, settings.BossLootOnSacrifice, settings.CreditedPlayerDeathDrops);
@@ -259,7 +259,7 @@ namespace WorldStageDirector.Bosses
                 // Loot needs a receipt that is new with this kill, or a player who already holds
                 // boss credit. A repeat kill by an uncredited player who already has a receipt
                 // gets no loot.
-                witness.Loot = creditsDeath && (newReceipt || witness.Credited);
+                witness.Loot = receivesDeathLoot && (newReceipt || witness.Credited);
             }
             // Save the new receipts before any trophy or loot spawns. If saving throws, Retry
             // reopens this boss in the ledger so a later report can settle it again, and nothing
@@ -376,8 +376,8 @@ namespace WorldStageDirector.Bosses
             SendSacrificeResult(sender, requestId, true, trophyPrefabName,
                 string.Empty);
             Plugin.Log.LogInfo($"Committed {tier} trophy sacrifice by '{requesterName}' ({requesterId}): " +
-                $"world advanced={worldAdvanced}, credited offering players={1}, " +
-                $"receipts consumed={1}.");
+                $"world advanced={worldAdvanced}, credited offering players=1, " +
+                "receipts consumed=1.");
         }
 
         private static void BroadcastSacrifice(ZDOID stoneId, ProgressionTier tier,

@@ -513,7 +513,7 @@ namespace WorldStageDirector.Networking
                 }
 
                 var records = new System.Collections.Generic.Dictionary<long, Core.ProgressionTier>(count);
-                var deathCredits = new System.Collections.Generic.Dictionary<long, Core.BossCreditFlags>(count);
+                var killReceipts = new System.Collections.Generic.Dictionary<long, Core.BossCreditFlags>(count);
                 var bossCredits = new System.Collections.Generic.Dictionary<long, Core.BossCreditFlags>(count);
                 for (var index = 0; index < count; index++)
                 {
@@ -527,14 +527,14 @@ namespace WorldStageDirector.Networking
                         Core.BossDefinitionRegistry.IsValid(creditValue))
                     {
                         records[playerId] = (Core.ProgressionTier)tierValue;
-                        deathCredits[playerId] = receiptValue;
+                        killReceipts[playerId] = receiptValue;
                         bossCredits[playerId] = creditValue;
                     }
                 }
 
                 var onlineSafety = (Core.ProgressionTier)onlineSafetyValue;
                 ClientProgressionState.Replace(
-                    worldUid, settings, onlineSafety, records, deathCredits, bossCredits);
+                    worldUid, settings, onlineSafety, records, killReceipts, bossCredits);
                 Plugin.Log.LogInfo(
                     $"Received authoritative progression snapshot for world {worldUid}: " +
                     $"{records.Count} player(s), online safety tier {onlineSafety}.");

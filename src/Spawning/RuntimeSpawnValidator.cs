@@ -96,10 +96,10 @@ namespace WorldStageDirector.Spawning
         internal static bool HasAuthoritativeState()
         {
             var server = ZNet.instance;
-            bool serverNetworkProbe = server != null;
-            bool mayBeServer = serverNetworkProbe && server.IsServer();
+            bool networkAvailable = server != null;
+            bool isServer = networkAvailable && server.IsServer();
             return AuthoritativeStatePolicy.CanEnforce(
-                serverNetworkProbe, mayBeServer, ClientProgressionState.HasServerSnapshot);
+                networkAvailable, isServer, ClientProgressionState.HasServerSnapshot);
         }
 
         private static GateSettings GetEffectiveSettings()
