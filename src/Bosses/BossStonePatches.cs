@@ -436,7 +436,7 @@ internal static class BossStonePresentation
     internal static void Refresh(BossStone stone)
     {
         ItemStand? stand = stone?.m_itemStand;
-        if (!TryGetDefinition(stand, out BossStone? cached, out BossDefinition? definition)) return;
+        if (!TryGetDefinition(stand, out _, out BossDefinition? definition)) return;
         bool active = HasLocalCredit(definition!);
         // The reflective call still passes through PersonalBossStoneActivationPatch, which
         // recomputes active and plays no effects here.
@@ -457,7 +457,7 @@ internal static class BossStonePresentation
         // If the trophy prefab is not loaded, the current visual is left as it is rather than
         // cleared.
         if (active && (ObjectDB.instance == null || ObjectDB.instance.GetItemPrefab(supported) == null)) return;
-        int item = active ? StringExtensionMethods.GetStableHashCode(supported) : 0;
+        int item = active ? supported.GetStableHashCode() : 0;
         // Orientation is 0 when GetOrientation could not be resolved.
         int orientation = GetOrientationMethod == null ? 0 : (int)GetOrientationMethod.Invoke(stand, null);
         if (active && VisualItemField?.GetValue(stand) as GameObject == null)
